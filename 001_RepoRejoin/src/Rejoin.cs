@@ -159,7 +159,7 @@ namespace RepoRejoin
             {
                 // On any failure the patches are removed and Enabled is switched off, which makes
                 // Update and OnEvent inert for the rest of the run.
-                harmony?.UnpatchSelf();
+                harmony?.UnpatchAll(Id);
                 Logger.LogError("Initialization failed; patches removed: " + exception);
                 enabledSetting.Value = false;
             }
@@ -384,7 +384,7 @@ namespace RepoRejoin
                     return;
                 }
             }
-            else if (ledger.GetDisposition(binding.Token) == JoinDisposition.LateJoin) return;
+            else if (ledger.GetDisposition(binding.Token) == JoinDisposition.RestoreInProgress) return;
             // Once admitted, an initial snapshot is taken right away.
             binding.AdmittedEpoch = hostEpoch; CacheSnapshot(binding, binding.Avatar);
         }
@@ -420,7 +420,7 @@ namespace RepoRejoin
         }
 
         /// <summary>
-        /// Refreshes the snapshot one last time, then hands it to the ledger; only a Queued result
+        /// Refreshes the snapshot one last time, then hands it to the ledger; only a Saved result
         /// keeps it in offline for later release.
         /// </summary>
         public void OnPlayerLeftRoom(Player otherPlayer)
@@ -431,7 +431,7 @@ namespace RepoRejoin
             if (binding.LastSnapshot != null)
             {
                 DisconnectCaptureResult result = ledger.CaptureDisconnect(binding.Token, binding.LastSnapshot);
-                if (result == DisconnectCaptureResult.Queued) offline[binding.Token.StableId] = binding.LastSnapshot;
+                if (result == DisconnectCaptureResult.Saved) offline[binding.Token.StableId] = binding.LastSnapshot;
                 Log("Disconnect captured: " + result + ".");
             }
             else ledger.MarkDisconnected(binding.Token);
@@ -594,7 +594,7 @@ namespace RepoRejoin
         {
             if (subscribedClient != null) subscribedClient.EventReceived -= OnEvent;
             PhotonNetwork.RemoveCallbackTarget(this); LateJoinSupport.HostAttemptStarted -= BeginAttempt; LateJoinSupport.HostAttemptInvalidated -= InvalidateAttempt; LateJoinSupport.AvatarReady -= AvatarReady;
-            ReleaseOffline(); ledger.EndSession(); LateJoinSupport.Shutdown(); harmony?.UnpatchSelf(); if (ReferenceEquals(Instance, this)) Instance = null;
+            ReleaseOffline(); ledger.EndSession(); LateJoinSupport.Shutdown(); harmony?.UnpatchAll(Id); if (ReferenceEquals(Instance, this)) Instance = null;
         }
     }
 
