@@ -50,13 +50,8 @@ public static class Example
 
         avatar.playerHealth.UpdateHealthRPC(40, 100, true, false, default);
         Frames(3);
-        PhotonNetwork.RemovePlayer(guest);
-
         Player back = new Player(3, "steam-guest");
-        PhotonNetwork.AddPlayer(back);
-        PlayerAvatar again = Avatar(back, 3001);
-        LevelGenerator.Instance.PlayerSpawn();
-        Frames(3);
+        PlayerAvatar again = Return(guest, back, 3001);
         mark = PhotonNetwork.Sent.Count;
         Join(back, 3001, 100f);
         Print("Sent for the returning #3 (its current-state RPCs left out):", mark, m => m.To != back.ActorNumber || m.Method == null);
@@ -70,11 +65,7 @@ public static class Example
     private static void Client()
     {
         Player me = new Player(2, "steam-guest"), master = new Player(1, "steam-host");
-        PhotonNetwork.JoinRoom(me, master);
-        Load();
-        World();
-        PlayerAvatar avatar = Avatar(me, 2001);
-        avatar.SpawnRPC(Vector3.zero, Quaternion.identity, true);
+        PlayerAvatar avatar = JoinAsClient(me, master);
         PhysGrabObject orb = Item(12, "Item Orb", false);
         orb.transform.position = new Vector3(0f, 1.1f, 1.3f);
         Frames(25);
@@ -138,6 +129,33 @@ public static class Example
         GameDirector.instance.PlayerList.Add(avatar);
         if (owner.IsLocal) PlayerAvatar.instance = avatar;
         return avatar;
+    }
+
+    /// <summary>
+    /// The local peer joins the master's room, loads the plug-in and the level, and the master spawns its avatar.
+    /// </summary>
+    public static PlayerAvatar JoinAsClient(Player me, Player master)
+    {
+        PhotonNetwork.JoinRoom(me, master);
+        Load();
+        World();
+        PlayerAvatar avatar = Avatar(me, 2001);
+        avatar.SpawnRPC(Vector3.zero, Quaternion.identity, true);
+        return avatar;
+    }
+
+    /// <summary>
+    /// The player leaves (its avatar destroyed, the room callbacks called) and comes back under a new actor number
+    /// with the same stable id and a new avatar, which a PlayerSpawn re-run spawns.
+    /// </summary>
+    public static PlayerAvatar Return(Player leaver, Player back, int viewId)
+    {
+        PhotonNetwork.RemovePlayer(leaver);
+        PhotonNetwork.AddPlayer(back);
+        PlayerAvatar again = Avatar(back, viewId);
+        LevelGenerator.Instance.PlayerSpawn();
+        Frames(3);
+        return again;
     }
 
     public static PhysGrabObject Item(int viewId, string name, bool equippable = true)

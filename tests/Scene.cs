@@ -49,26 +49,14 @@ public abstract class Scene : IDisposable
     {
         me = new Player(2, "steam-guest");
         master = new Player(1, "steam-host");
-        PhotonNetwork.JoinRoom(me, master);
-        plugin = Load();
-        World();
-        avatar = Avatar(me, 2001);
-        avatar.SpawnRPC(Vector3.zero, Quaternion.identity, true);
+        avatar = JoinAsClient(me, master);
         Frames(1);
     }
 
     /// <summary>
     /// The guest leaves and comes back under actor 3 with a new avatar, view 3001.
     /// </summary>
-    protected PlayerAvatar Return(out Player back)
-    {
-        PhotonNetwork.RemovePlayer(guest);
-        PhotonNetwork.AddPlayer(back = new Player(3, "steam-guest"));
-        PlayerAvatar again = Avatar(back, 3001);
-        LevelGenerator.Instance.PlayerSpawn();
-        Frames(3);
-        return again;
-    }
+    protected PlayerAvatar Return(out Player back) => Example.Return(guest, back = new Player(3, "steam-guest"), 3001);
 
     protected string Broadcast => (string)Heard(0, Epoch)?[2];
     protected int Count(int to, int kind) => PhotonNetwork.Sent.Count(m => m.To == to && Kind(m) == kind);
