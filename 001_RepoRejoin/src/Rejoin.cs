@@ -115,6 +115,7 @@ namespace RepoRejoin
         private Harmony harmony;
         private ConfigEntry<bool> enabledSetting, verbose;
         private ConfigEntry<int> eventCode;
+        private bool initFailed;
         private LoadBalancingClient subscribedClient;
         private Room trackedRoom;
         /// <summary>
@@ -157,17 +158,17 @@ namespace RepoRejoin
             }
             catch (Exception exception)
             {
-                // On any failure the patches are removed and Enabled is switched off, which makes
-                // Update and OnEvent inert for the rest of the run.
+                // On any failure the patches are removed and initFailed is set, which makes Update and
+                // OnEvent inert for the rest of the run without saving Enabled off.
                 harmony?.UnpatchAll(Id);
                 Logger.LogError("Initialization failed; patches removed: " + exception);
-                enabledSetting.Value = false;
+                initFailed = true;
             }
         }
 
         private void Update()
         {
-            if (!enabledSetting.Value) return;
+            if (!enabledSetting.Value || initFailed) return;
             try
             {
                 // Runs every frame before any other work, so state from a previous room or role is
@@ -484,7 +485,7 @@ namespace RepoRejoin
         /// </summary>
         private void OnEvent(EventData eventData)
         {
-            if (!enabledSetting.Value || eventData.Code != eventCode.Value || !(eventData.CustomData is object[] payload) || payload.Length < 2 || !(payload[0] is string protocol) || protocol != Protocol || !(payload[1] is int kindValue)) return;
+            if (!enabledSetting.Value || initFailed || eventData.Code != eventCode.Value || !(eventData.CustomData is object[] payload) || payload.Length < 2 || !(payload[0] is string protocol) || protocol != Protocol || !(payload[1] is int kindValue)) return;
             try
             {
                 // Events from actors no longer in the room are dropped.
