@@ -30,13 +30,7 @@ public static class Example
     private static void Host()
     {
         Player me = new Player(1, "steam-host"), guest = new Player(2, "steam-guest");
-        PhotonNetwork.JoinRoom(me, me);
-        Load();
-        World();
-        Avatar(me, 1001);
-        PhotonNetwork.AddPlayer(guest);
-        PlayerAvatar avatar = Avatar(guest, 2001);
-        LevelGenerator.Instance.PlayerSpawn();
+        PlayerAvatar avatar = HostWithGuest(me, guest).Guest;
         PhysGrabObject gun = Item(11, "Item Gun"), orb = Item(12, "Item Orb", false);
         Equip(gun, avatar, 0);
         avatar.physGrabber.OverrideGrab(orb, 1f, false);
@@ -129,6 +123,22 @@ public static class Example
         GameDirector.instance.PlayerList.Add(avatar);
         if (owner.IsLocal) PlayerAvatar.instance = avatar;
         return avatar;
+    }
+
+    /// <summary>
+    /// The local peer opens a room as master, loads the plug-in and the level, the guest joins, and both avatars are
+    /// spawned.
+    /// </summary>
+    public static (Plugin Plugin, PlayerAvatar Host, PlayerAvatar Guest) HostWithGuest(Player me, Player guest)
+    {
+        PhotonNetwork.JoinRoom(me, me);
+        Plugin plugin = Load();
+        World();
+        PlayerAvatar host = Avatar(me, 1001);
+        PhotonNetwork.AddPlayer(guest);
+        PlayerAvatar avatar = Avatar(guest, 2001);
+        LevelGenerator.Instance.PlayerSpawn();
+        return (plugin, host, avatar);
     }
 
     /// <summary>

@@ -32,13 +32,7 @@ public abstract class Scene : IDisposable
     {
         me = master = new Player(1, "steam-host");
         guest = new Player(2, "steam-guest");
-        PhotonNetwork.JoinRoom(me, me);
-        plugin = Load();
-        World();
-        host = Avatar(me, 1001);
-        PhotonNetwork.AddPlayer(guest);
-        avatar = Avatar(guest, 2001);
-        LevelGenerator.Instance.PlayerSpawn();
+        (plugin, host, avatar) = Example.HostWithGuest(me, guest);
         Frames(5);
     }
 
