@@ -167,11 +167,11 @@ public static class NativeState{
   }
   // Only objects with ItemAttributes count as a held item. SharedAtCapture records whether any
   // other avatar was grabbing it at the same moment.
-  PhysGrabObject? held2=(PhysGrabObject?)GrabbedObjectField.GetValue(avatar.physGrabber);
-  if(held2!=null&&held2.GetComponent<ItemAttributes>())
+  PhysGrabObject? held=(PhysGrabObject?)GrabbedObjectField.GetValue(avatar.physGrabber);
+  if(held!=null&&held.GetComponent<ItemAttributes>())
   {
-   snapshot.HeldItem=Reference(held2);
-   if(snapshot.HeldItem!=null)snapshot.HeldItem.SharedAtCapture=HasOtherGrabber(held2,snapshot.AvatarViewId,0);
+   snapshot.HeldItem=Reference(held);
+   if(snapshot.HeldItem!=null)snapshot.HeldItem.SharedAtCapture=HasOtherGrabber(held,snapshot.AvatarViewId,0);
   }
   return snapshot;
  }
