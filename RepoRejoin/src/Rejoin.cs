@@ -154,7 +154,7 @@ namespace RepoRejoin
                 harmony = new Harmony(Id);
                 harmony.PatchAll(typeof(Plugin).Assembly);
                 PhotonNetwork.AddCallbackTarget(this);
-                Logger.LogInfo("Rejoin 0.1.0 loaded. Native R.E.P.O. 0.5.4 bindings; host and clients require this plugin.");
+                Logger.LogInfo(Name + " " + Version + " loaded. Native R.E.P.O. 0.5.4 bindings; host and clients require this plugin.");
             }
             catch (Exception exception)
             {
